@@ -158,13 +158,13 @@ namespace ProfileManagement.Core
         }
 
         // Recusive file enumeration excluding specified directories.
-        private List<KeyValuePair<string, string>> IdentifyFilesToCopy(string sourceDirectory, string destinationDirectory, string[] excludeDirectories, string[] exludeFiles)
+        private List<KeyValuePair<string, string>> IdentifyFilesToCopy(string sourceDirectory, string destinationDirectory, string[] excludeDirectories, string[] excludeFiles)
         {
             List<KeyValuePair<string, string>> copyCommands = new List<KeyValuePair<string, string>>();
 
             foreach (string fileName in Directory.GetFiles(sourceDirectory))
             {
-                if (!exludeFiles.Contains(fileName))
+                if (!excludeFiles.Contains(fileName))
                 {
                     FileInfo sourceFileInfo = new FileInfo(fileName);
                     copyCommands.Add(new KeyValuePair<string, string>(fileName, Path.Combine(destinationDirectory, sourceFileInfo.Name)));
@@ -176,7 +176,7 @@ namespace ProfileManagement.Core
                 if (!excludeDirectories.Contains(directoryName))
                 {
                     DirectoryInfo directoryInfo = new DirectoryInfo(directoryName);
-                    copyCommands.AddRange(IdentifyFilesToCopy(directoryName, Path.Combine(destinationDirectory, directoryInfo.Name), excludeDirectories, exludeFiles));
+                    copyCommands.AddRange(IdentifyFilesToCopy(directoryName, Path.Combine(destinationDirectory, directoryInfo.Name), excludeDirectories, excludeFiles));
                 }
             }
             return copyCommands;

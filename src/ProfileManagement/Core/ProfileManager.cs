@@ -16,16 +16,16 @@ namespace ProfileManagement.Core
 
         public static DeviceProfile[] GetProfiles ( )
         {
-            List<DeviceProfile> __DeviceProfiles = new List<DeviceProfile>();
+            List<DeviceProfile> deviceProfiles = new List<DeviceProfile>();
             if (Directory.Exists(_profileLibraryDirectory))
             {
-                __DeviceProfiles.AddRange ( GetProfiles(_profileLibraryDirectory));
+                deviceProfiles.AddRange ( GetProfiles(_profileLibraryDirectory));
             }
             foreach (PlatformManagement.Core.Platform platform in PlatformManagement.Core.PlatformManager.GetPlatforms())
             {
-                __DeviceProfiles.AddRange(GetProfiles(platform));
+                deviceProfiles.AddRange(GetProfiles(platform));
             }
-            return __DeviceProfiles.ToArray();
+            return deviceProfiles.ToArray();
         }
 
         /// <summary>
@@ -38,13 +38,13 @@ namespace ProfileManagement.Core
 
             List<DeviceProfile> deviceProfiles = new List<DeviceProfile>();
             string profilePath = string.Empty;
-            XPathNavigator pfpNavigator = platform.XPathNavigator;
-            if ( null != pfpNavigator )
+            XPathNavigator platformNavigator = platform.XPathNavigator;
+            if ( null != platformNavigator )
             {
-                XPathNavigator ProfileNavigator = pfpNavigator.SelectSingleNode("//ProfilesDirectory");
-                if (null != ProfileNavigator)
+                XPathNavigator profilesDirectoryNavigator = platformNavigator.SelectSingleNode("//ProfilesDirectory");
+                if (null != profilesDirectoryNavigator)
                 {
-                    profilePath = ProfileNavigator.Value;
+                    profilePath = profilesDirectoryNavigator.Value;
                 }
             }
 

@@ -294,7 +294,7 @@ namespace ProfileManagement.Core
                     missingPlatforms.Add ( platformCopyDirective.PlatformName );
                 else if ( platforms.ContainsKey ( platformCopyDirective.PlatformName ) )
                 {
-                    string platformLocation = platforms [ platformCopyDirective.PlatformName ] as string;
+                    string platformLocation = platforms [ platformCopyDirective.PlatformName ];
                     List<String> missingSourcesForPlatform = new List<String> ( platformCopyDirective.IdentifyMissingSources ( platformLocation ) );
                     if ( missingSourcesForPlatform.Count > 0 )
                     {
@@ -303,7 +303,7 @@ namespace ProfileManagement.Core
                 }
                 else
                 {
-                    string platformProLocation = platforms[platformPro] as string;
+                    string platformProLocation = platforms[platformPro];
                     List<String> missingSourcesForPlatform = new List<String>(platformCopyDirective.IdentifyMissingSources(platformProLocation));
                     if (missingSourcesForPlatform.Count > 0)
                     {
@@ -373,7 +373,7 @@ namespace ProfileManagement.Core
                 {
                     destinationFile.Attributes = FileAttributes.Normal;
                 }
-                double progress = ((double) index / (double)copyCommands.Count) * 100 ;
+                double progress = ((double) index / copyCommands.Count) * 100 ;
                 
                 ProgressMessageEventArgs eventArgs = new ProgressMessageEventArgs ( string.Format("Copying to {0}",destinationFile.ToString ( )), progress );
                 
